@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Telsalix.AgentDesktop;
+
+public partial class App : Application
+{
+}
