@@ -143,9 +143,16 @@ public partial class MainWindow : Window
                 }
 
                 // If an intermediate navigation is canceled, the next real document
-                // has a new navigation id and can update the workspace.
+                // has a new navigation id and can update the workspace. In the workspace the
+                // current page stays, so its progress cue and countdown stop until one starts.
                 if (args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
                 {
+                    if (workspaceShown && LoadingScreen.Visibility != Visibility.Visible)
+                    {
+                        loadingTimer.Stop();
+                        NavigationProgress.Visibility = Visibility.Collapsed;
+                        Status.Text = "Ready";
+                    }
                     return;
                 }
                 // An HTTP error page can arrive as a successful navigation, so status 400 and
