@@ -64,11 +64,10 @@ public partial class MainWindow : Window
                 ShowLoading("Installing the browser component. This may take a few minutes...", timeout: false);
                 Status.Text = "Installing Microsoft WebView2. Please wait; internet access is required…";
                 var setup = Path.Combine(AppContext.BaseDirectory, "MicrosoftEdgeWebview2Setup.exe");
-                var installerStartInfo = new ProcessStartInfo(setup, "/silent /install")
+                using var installer = Process.Start(new ProcessStartInfo(setup, "/silent /install")
                 {
                     UseShellExecute = false,
-                };
-                using var installer = Process.Start(installerStartInfo);
+                });
                 if (installer is null)
                 {
                     throw new InvalidOperationException("Could not start WebView2 installation.");
